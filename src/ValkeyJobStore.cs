@@ -3,6 +3,7 @@ using Microsoft.Extensions.Options;
 using Quartz;
 using Quartz.Extensibility;
 using StackExchange.Redis;
+using ClusterNode = Quartz.ClusterNode;
 using Elladex.Persistence.Scheduler.Valkey.Internal;
 
 namespace Elladex.Persistence.Scheduler.Valkey;

@@ -6,6 +6,7 @@ using Quartz;
 using Quartz.Impl.Triggers;
 using Quartz.Extensibility;
 using StackExchange.Redis;
+using ClusterNode = Quartz.ClusterNode;
 
 namespace Elladex.Persistence.Scheduler.Valkey.Internal;
 
@@ -721,8 +722,8 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             var skipForOverlap = false;
             // Overlap handling applies only to a first attempt of a job that allows concurrent
             // runs, and only while the trigger has a recorded execution. Skip declines the firing.
-            // Supersede lets it run and reports the executions it replaces.
-            if ((policy == OverlapPolicy.Skip || policy == OverlapPolicy.Supersede)
+            // CancelPrevious lets it run and reports the executions it replaces.
+            if ((policy == OverlapPolicy.Skip || policy == OverlapPolicy.CancelPrevious)
                 && trigger.RetryAttempt == 0
                 && !jw.JobDetail.ConcurrentExecutionDisallowed
                 && HasExecution(tw.TriggerKey))
@@ -830,12 +831,12 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             }
             else
             {
-                // A finished trigger (no next fire time) is not re-indexed. With Queue the trigger
+                // A finished trigger (no next fire time) is not re-indexed. With BufferOne the trigger
                 // stays out of the index as Blocked until ReleaseOverlapBlock.
                 if (tw.Trigger.NextFireTimeUtc != null)
                 {
-                    // При политике Queue триггер ждёт завершения текущего исполнения.
-                    if (policy == OverlapPolicy.Queue)
+                    // При политике BufferOne триггер ждёт завершения текущего исполнения.
+                    if (policy == OverlapPolicy.BufferOne)
                         tw.State = StoredTriggerState.Blocked;
                     else
                         TimeAdd(tw);
@@ -1036,17 +1037,17 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             BlockedJobs.Remove(StoreKeys.Member(jobDetail.Key));
         }
 
-        // Триггер с политикой Queue ждал завершения этого исполнения.
-        if (trigger.OverlapPolicy == OverlapPolicy.Queue
+        // Триггер с политикой BufferOne ждал завершения этого исполнения.
+        if (trigger.OverlapPolicy == OverlapPolicy.BufferOne
             && !jobDetail.ConcurrentExecutionDisallowed)
         {
-            // Non-concurrent jobs were unblocked above. Queue only needs releasing for jobs that
+            // Non-concurrent jobs were unblocked above. BufferOne only needs releasing for jobs that
             // allow concurrent runs.
             ReleaseOverlapBlock(trigger.Key);
         }
 
         // A retry will run the parent again, so continuations wait for its final outcome.
-        if (context.Instruction != SchedulerInstruction.RetryJob)
+        if (context.Instruction != SchedulerInstruction.RetryTrigger)
             SettleContinuations(trigger.Key, context.Outcome);
 
         // Запись об исполнении снимается по идентификатору этого срабатывания.
@@ -1063,7 +1064,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         // A normal firing clears a retry count left on the stored trigger, unless this firing asks
         // for a retry.
         if (trigger.RetryAttempt == 0 && tw2.Trigger.RetryAttempt > 0
-            && instCode != SchedulerInstruction.RetryJob)
+            && instCode != SchedulerInstruction.RetryTrigger)
         {
             tw2.Trigger.RetryAttempt = 0;
         }
@@ -1110,7 +1111,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             SetAllTriggersOfJobToState(trigger.JobKey, StoredTriggerState.Complete);
             Pending.RecordSchedulingChange();
         }
-        else if (instCode == SchedulerInstruction.RetryJob)
+        else if (instCode == SchedulerInstruction.RetryTrigger)
         {
             // The retry time and attempt come from the caller's copy. The trigger returns to the
             // index only if neither its group nor its job's group is paused.
@@ -1373,7 +1374,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         }
         else
         {
-            // Complete, Error, AwaitingParent and already-paused triggers are left as they are,
+            // Complete, Error, Awaiting and already-paused triggers are left as they are,
             // and no pause information is stored for them.
             return false;
         }
@@ -2411,7 +2412,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
     public ScheduleTriggerResult StoreTrigger(IOperableTrigger trigger, TriggerConflict onConflict)
     {
-        var outcome = ScheduleOutcome.Added;
+        var outcome = ScheduleOutcome.Created;
         var tw = FindTrigger(trigger.Key);
 
         if (tw != null)
@@ -2510,11 +2511,11 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
         // Продолжение ждёт завершения родителя вне очереди срабатываний.
         var parent = ((ITrigger)tw.Trigger).Continuation.Parent;
-        // A continuation is stored as AwaitingParent and stays out of the time index until its
+        // A continuation is stored as Awaiting and stays out of the time index until its
         // parent settles it.
         if (parent != null)
         {
-            tw.State = StoredTriggerState.AwaitingParent;
+            tw.State = StoredTriggerState.Awaiting;
             AddContinuation(parent, tw);
             return;
         }
@@ -2860,7 +2861,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         {
             // Continuations waiting on a parent keep their state. Any state other than Waiting
             // also takes the trigger out of the index.
-            if (tw.State != StoredTriggerState.AwaitingParent)
+            if (tw.State != StoredTriggerState.Awaiting)
             {
                 tw.State = state;
                 if (state != StoredTriggerState.Waiting)
@@ -3011,12 +3012,12 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             var record = ParseNode(value);
             var isSelf = string.Equals(instanceId, InstanceId, StringComparison.Ordinal);
             var sinceCheckIn = now - record.LastCheckInUtc;
-            // Example with a 15 s interval and a 60 s threshold: a check-in 10 s ago is Active, 30
-            // s ago is Late, and 90 s ago is Failed. This node is always Active.
+            // Example with a 15 s interval and a 60 s threshold: a check-in 10 s ago is Alive, 30
+            // s ago is Overdue, and 90 s ago is Failed. This node is always Alive.
             var state = isSelf || sinceCheckIn <= record.CheckInInterval
-                ? ClusterNodeState.Active
+                ? ClusterNodeState.Alive
                 : sinceCheckIn <= failureThreshold
-                    ? ClusterNodeState.Late
+                    ? ClusterNodeState.Overdue
                     : ClusterNodeState.Failed;
             var node = new ClusterNode(instanceId, record.LastCheckInUtc, record.CheckInInterval, state, isSelf);
 
@@ -3033,7 +3034,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
         // This node is always listed first, with no times if it has not checked in.
         if (!selfListed)
-            nodes.Insert(0, new ClusterNode(InstanceId, null, null, ClusterNodeState.Active, true));
+            nodes.Insert(0, new ClusterNode(InstanceId, null, null, ClusterNodeState.Alive, true));
 
         return nodes;
     }
@@ -3310,7 +3311,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
         foreach (var tw in AwaitingOn(parent))
         {
-            if (tw.State != StoredTriggerState.AwaitingParent)
+            if (tw.State != StoredTriggerState.Awaiting)
                 continue;
 
             // A continuation may name several conditions. One that does not match this outcome is
@@ -3326,12 +3327,12 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     {
         foreach (var tw in AwaitingOn(parent))
         {
-            if (tw.State != StoredTriggerState.AwaitingParent)
+            if (tw.State != StoredTriggerState.Awaiting)
                 continue;
 
-            // Only an Always continuation runs after its parent is deleted. The others move to
+            // Only an OnAnyOutcome continuation runs after its parent is deleted. The others move to
             // Error.
-            if (((ITrigger)tw.Trigger).Continuation.When == ContinuationCondition.Always)
+            if (((ITrigger)tw.Trigger).Continuation.When == ContinuationCondition.OnAnyOutcome)
             {
                 ReleaseContinuation(tw);
             }
@@ -3383,22 +3384,22 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         RemoveContinuation(tw);
         Pending.RecordFinalized(tw.Trigger);
         // Dependants are kept by RemoveTrigger and discarded by the loop below. A deleted chain
-        // therefore never releases Always continuations.
+        // therefore never releases OnAnyOutcome continuations.
         RemoveTrigger(tw.TriggerKey, true, false, true);
 
         foreach (var dependant in AwaitingOn(tw.TriggerKey))
         {
-            if (dependant.State == StoredTriggerState.AwaitingParent)
+            if (dependant.State == StoredTriggerState.Awaiting)
                 DiscardContinuation(dependant);
         }
     }
 
     private static ContinuationCondition? ConditionFor(ExecutionOutcome outcome) => outcome switch
     {
-        ExecutionOutcome.Succeeded => ContinuationCondition.Succeeded,
-        ExecutionOutcome.Failed => ContinuationCondition.Failed,
-        ExecutionOutcome.Interrupted => ContinuationCondition.Interrupted,
-        ExecutionOutcome.Vetoed => ContinuationCondition.Vetoed,
+        ExecutionOutcome.Succeeded => ContinuationCondition.OnSuccess,
+        ExecutionOutcome.Failed => ContinuationCondition.OnFailure,
+        ExecutionOutcome.Cancelled => ContinuationCondition.OnCancellation,
+        ExecutionOutcome.Vetoed => ContinuationCondition.OnVeto,
         _ => null,
     };
 

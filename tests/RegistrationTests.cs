@@ -1,0 +1,20 @@
+using Quartz;
+
+namespace Elladex.Persistence.Scheduler.Valkey.Tests;
+
+[Collection(ValkeyCollection.Name)]
+public sealed class RegistrationTests(ValkeyServer server)
+{
+    // Job 1: UseValkey registers the store; the application's scheduler stores, fires and runs a job.
+    [Fact]
+    public async Task Scheduler_built_through_UseValkey_runs_a_stored_job()
+    {
+        await using var node = await Node.Start(server, Guid.NewGuid().ToString("N"));
+        var metadata = await node.Scheduler.GetMetadata();
+        Assert.StartsWith(typeof(ValkeyJobStore).FullName + ",", metadata.JobStoreTypeName);
+        Assert.True(metadata.JobStoreClustered);
+        var job = Jobs.Signal("run").Build();
+        await node.Scheduler.ScheduleJob(job, TriggerBuilder.Create().ForJob(job).StartNow().Build());
+        Assert.Equal(job.Key.Name, await Signals.Next("run"));
+    }
+}
