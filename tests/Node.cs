@@ -20,8 +20,14 @@ internal sealed class Node : IAsyncDisposable
 
     public IScheduler Scheduler { get; }
 
+    /// <summary>The store the scheduler created and uses.</summary>
+    public ValkeyJobStore Store => (ValkeyJobStore)provider.GetRequiredService<IJobStore>();
+
+    public static string NewPrefix() => Guid.NewGuid().ToString("N");
+
     public static async Task<Node> Start(ValkeyServer server, string prefix,
-        Action<ValkeyJobStoreOptions>? options = null, Action<IQuartzBuilder>? quartz = null, bool start = true)
+        Action<ValkeyJobStoreOptions>? options = null, Action<IQuartzBuilder>? quartz = null, bool start = true,
+        string? instanceId = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
@@ -31,12 +37,33 @@ internal sealed class Node : IAsyncDisposable
             o.KeyPrefix = prefix;
             options?.Invoke(o);
         });
-        services.AddQuartz(q => quartz?.Invoke(q));
+        services.AddQuartz(q =>
+        {
+            if (instanceId != null) q.ConfigureScheduler(s => (s.InstanceId, s.GenerateInstanceId) = (instanceId, false));
+            quartz?.Invoke(q);
+        });
         var provider = services.BuildServiceProvider();
         var scheduler = await provider.GetRequiredService<ISchedulerFactory>().GetScheduler();
         if (start) await scheduler.Start();
         return new Node(provider, scheduler);
     }
+
+    /// <summary>Acquires the next trigger due within <paramref name="seconds" /> and fires it, as the
+    /// scheduler's thread does; null when it is not fired.</summary>
+    public async Task<TriggerFiredBundle?> FireNext(double seconds = 5)
+    {
+        var acquired = await Store.AcquireNextTriggers(new TriggerAcquisitionRequest
+        {
+            NoLaterThan = DateTimeOffset.UtcNow.AddSeconds(seconds), MaxCount = 1
+        });
+        return acquired.Count == 0 ? null : (await Store.TriggersFired(acquired))[0].TriggerFiredBundle;
+    }
+
+    public ValueTask Complete(TriggerFiredBundle fired, SchedulerInstruction instruction) =>
+        Store.FiringComplete(new TriggeredJobCompleteContext
+        {
+            Trigger = fired.Trigger, JobDetail = fired.JobDetail, Instruction = instruction
+        });
 
     public async ValueTask DisposeAsync()
     {

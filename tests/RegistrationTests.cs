@@ -14,7 +14,8 @@ public sealed class RegistrationTests(ValkeyServer server)
         Assert.StartsWith(typeof(ValkeyJobStore).FullName + ",", metadata.JobStoreTypeName);
         Assert.True(metadata.JobStoreClustered);
         var job = Jobs.Signal("run").Build();
-        await node.Scheduler.ScheduleJob(job, TriggerBuilder.Create().ForJob(job).StartNow().Build());
-        Assert.Equal(job.Key.Name, await Signals.Next("run"));
+        var trigger = TriggerBuilder.Create().WithIdentity("first").ForJob(job).StartNow().Build();
+        await node.Scheduler.ScheduleJob(job, trigger);
+        Assert.Equal("first", await Signals.Next("run"));
     }
 }

@@ -1,4 +1,7 @@
+using System.Reflection;
 using Quartz;
+using Quartz.Extensibility;
+using Quartz.Impl.Triggers;
 
 namespace Elladex.Persistence.Scheduler.Valkey.Internal;
 
@@ -9,4 +12,15 @@ internal static class QuartzInternals
     /// other unchanged; values themselves are shared.
     /// </summary>
     public static JobDataMap CloneMap(JobDataMap map) => new((IDictionary<string, object>)map);
+
+    private static readonly Func<TriggerBase, bool> retryAttemptCleared = typeof(TriggerBase)
+        .GetProperty("RetryAttemptCleared", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!
+        .GetMethod!.CreateDelegate<Func<TriggerBase, bool>>();
+
+    /// <summary>
+    /// Whether the completion of this firing put a non-zero retry attempt back to zero (Quartz's
+    /// internal <c>TriggerBase.RetryAttemptCleared</c>).
+    /// </summary>
+    public static bool RetryAttemptCleared(IOperableTrigger trigger) =>
+        trigger is TriggerBase triggerBase && retryAttemptCleared(triggerBase);
 }

@@ -815,14 +815,18 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             ClaimPinForFiring(tw, trigger);
 
             // For a job that disallows concurrency, every trigger of the job leaves the time index
-            // until FiringComplete. Waiting becomes Blocked and Paused becomes PausedBlocked.
+            // until FiringComplete. Waiting, and Acquired by any node, become Blocked, so no other
+            // firing of the job starts; Paused becomes PausedBlocked.
             if (sjd.ConcurrentExecutionDisallowed)
             {
                 // Все триггеры задания блокируются до завершения исполнения.
                 foreach (var blockedTw in GetTriggerWrappersForJob(sjd.Key))
                 {
-                    if (blockedTw.State == StoredTriggerState.Waiting)
+                    if (blockedTw.State is StoredTriggerState.Waiting or StoredTriggerState.Acquired)
+                    {
                         blockedTw.State = StoredTriggerState.Blocked;
+                        blockedTw.AcquiredBy = null;
+                    }
                     if (blockedTw.State == StoredTriggerState.Paused)
                         blockedTw.State = StoredTriggerState.PausedBlocked;
                     TimeRemove(blockedTw);
@@ -1061,9 +1065,9 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         if (tw2 == null)
             return;
 
-        // A normal firing clears a retry count left on the stored trigger, unless this firing asks
-        // for a retry.
-        if (trigger.RetryAttempt == 0 && tw2.Trigger.RetryAttempt > 0
+        // A firing whose completion reset its retry attempt (RetryAttemptCleared) clears the
+        // stored count, unless it asks for a retry; another firing leaves a queued retry alone.
+        if (QuartzInternals.RetryAttemptCleared(trigger) && tw2.Trigger.RetryAttempt > 0
             && instCode != SchedulerInstruction.RetryTrigger)
         {
             tw2.Trigger.RetryAttempt = 0;
@@ -2913,8 +2917,9 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
     public bool RemoveCalendar(string name)
     {
-        // Reads the committed calendar index in Valkey, not the changes pending in this session.
-        if (_db.SetLength(Keys.TriggersOfCalendar(name)) > 0)
+        // The committed calendar index is checked against each trigger as this session sees it,
+        // so triggers removed earlier in the session (as Clear does) no longer hold the calendar.
+        if (GetTriggerWrappersForCalendar(name).Count > 0)
             throw new JobPersistenceException("Календарь нельзя удалить, пока на него ссылается триггер!");
 
         return CalendarsByName.Remove(name);
@@ -3183,8 +3188,10 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         foreach (var triggerKey in recoveredTriggers)
         {
             var tw = FindTrigger(triggerKey);
-            // A completed trigger is removed only after its last execution is gone.
-            if (tw != null && tw.State == StoredTriggerState.Complete && !HasExecution(triggerKey))
+            // A completed trigger, or one with no fire time left, is removed once its last
+            // execution is gone, as its completion would have removed it.
+            if (tw != null && (tw.State == StoredTriggerState.Complete || tw.Trigger.NextFireTimeUtc == null)
+                && !HasExecution(triggerKey))
                 RemoveTrigger(triggerKey, true, false, false);
         }
 

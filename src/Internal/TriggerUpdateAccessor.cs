@@ -76,8 +76,8 @@ internal static class TriggerUpdateAccessor
     /// These lookups yield null instead of throwing when the method is absent, and Invoke then does
     /// nothing, so the check is skipped.
     /// </summary>
-    private static readonly MethodInfo? _ensureMisfire =
-        _type.GetMethod("EnsureMisfireInstructionMatchesFamily", Instance);
+    private static readonly MethodInfo? _ensureMisfire = _type.Assembly.GetType("Quartz.TriggerFamilyExtensions")
+        ?.GetMethod("EnsureMisfireInstructionMatchesFamily", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
     private static readonly MethodInfo? _ensureOverlap =
         _type.GetMethod("EnsureOverlapPolicyCanBeCarried", Instance);
 
@@ -123,26 +123,22 @@ internal static class TriggerUpdateAccessor
         this TriggerDetailsUpdate update,
         ITrigger trigger,
         TriggerKey triggerKey
-    ) => Invoke(_ensureMisfire, update, trigger, triggerKey);
+    ) => Invoke(_ensureMisfire, null, [update, trigger, triggerKey]);
 
     public static void EnsureOverlapPolicyCanBeCarried(
         this TriggerDetailsUpdate update,
         ITrigger trigger,
         TriggerKey triggerKey
-    ) => Invoke(_ensureOverlap, update, trigger, triggerKey);
+    ) => Invoke(_ensureOverlap, update, [trigger, triggerKey]);
 
     /// <summary>
-    /// Invoked reflectively with the trigger and its key as arguments in that order.
+    /// Invoked reflectively on the update, or statically with the update as the first argument.
     /// </summary>
-    private static void Invoke(
-        MethodInfo? method,
-        TriggerDetailsUpdate update,
-        ITrigger trigger,
-        TriggerKey triggerKey)
+    private static void Invoke(MethodInfo? method, TriggerDetailsUpdate? target, object[] arguments)
     {
         try
         {
-            method?.Invoke(update, [trigger, triggerKey]);
+            method?.Invoke(target, arguments);
         }
         catch (TargetInvocationException ex) when (ex.InnerException is not null)
         {
