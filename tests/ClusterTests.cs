@@ -1,5 +1,6 @@
 using Quartz;
 using Quartz.Extensibility;
+using StackExchange.Redis;
 
 namespace Elladex.Persistence.Scheduler.Valkey.Tests;
 
@@ -8,6 +9,70 @@ public sealed class ClusterTests(ValkeyServer server)
 {
     private static TriggerAcquisitionRequest Due(int maxCount = 1) =>
         new() { NoLaterThan = DateTimeOffset.UtcNow.AddSeconds(5), MaxCount = maxCount };
+
+    private static void Short(ValkeyJobStoreOptions options) =>
+        (options.NodeCheckInInterval, options.NodeFailureThreshold) = (TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3));
+
+    /// <summary>
+    /// A node that checks in, does <paramref name="work" /> on the store, and then loses its
+    /// connection for good, as a killed process does.
+    /// </summary>
+    private async Task Die(string prefix, Func<Node, Task> work)
+    {
+        var connection = await ConnectionMultiplexer.ConnectAsync(server.Address);
+        var node = await Node.Start(server, prefix, Short, start: false, instanceId: "dead", multiplexer: connection);
+        await node.Store.SchedulerStarted();
+        await work(node);
+        await connection.DisposeAsync();
+        // Stops its check-in loop; the check-out fails, as a killed process never checks out.
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => node.DisposeAsync().AsTask());
+    }
+
+    private static async Task<ClusterNodeState?> WaitForState(Node observer, string instanceId, ClusterNodeState state)
+    {
+        ClusterNodeState? seen = null;
+        for (var i = 0; i < 100 && seen != state; i++, await Task.Delay(100))
+            seen = (await observer.Scheduler.QueryClusterNodes()).SingleOrDefault(n => n.InstanceId == instanceId)?.State;
+        return seen;
+    }
+
+    // Job 24: every checked-in node with its state as its check-ins age, and this node.
+    [Fact]
+    public async Task Cluster_nodes_age_from_alive_to_overdue_to_failed()
+    {
+        var prefix = Node.NewPrefix();
+        await using var observer = await Node.Start(server, prefix, Short, start: false, instanceId: "observer");
+        await Die(prefix, _ => Task.CompletedTask);
+        Assert.Equal(ClusterNodeState.Alive, (await observer.Scheduler.QueryClusterNodes()).Single(n => n.InstanceId == "dead").State);
+        Assert.Equal(ClusterNodeState.Overdue, await WaitForState(observer, "dead", ClusterNodeState.Overdue));
+        Assert.Equal(ClusterNodeState.Failed, await WaitForState(observer, "dead", ClusterNodeState.Failed));
+        Assert.True((await observer.Scheduler.QueryClusterNodes()).Single(n => n.InstanceId == "observer").IsCurrentNode);
+    }
+
+    // Job 25: a failed node's acquired trigger returns to the schedule, its running job that requests
+    // recovery is fired again, and the job's blocked trigger is released.
+    [Fact]
+    public async Task Failed_node_work_is_recovered_by_a_live_node()
+    {
+        var prefix = Node.NewPrefix();
+        var job = Jobs.Signal("failed-node").RequestRecovery().DisallowConcurrentExecution().Build();
+        var other = Jobs.Signal("failed-node").Build();
+        var now = DateTimeOffset.UtcNow;
+        await Die(prefix, async dead =>
+        {
+            await dead.Scheduler.ScheduleJob(job, [
+                TriggerBuilder.Create().WithIdentity("running").ForJob(job).StartAt(now).Build(),
+                TriggerBuilder.Create().WithIdentity("blocked").ForJob(job).StartAt(now.AddSeconds(1)).Build()
+            ], new ScheduleJobOptions());
+            await dead.Scheduler.ScheduleJob(other, TriggerBuilder.Create().WithIdentity("acquired").ForJob(other).StartAt(now.AddSeconds(1)).Build());
+            Assert.NotNull(await dead.FireNext());
+            Assert.Equal("acquired", Assert.Single(await dead.Store.AcquireNextTriggers(Due(5))).Key.Name);
+        });
+
+        await using var survivor = await Node.Start(server, prefix, Short, instanceId: "survivor");
+        var runs = new[] { await Signals.Next("failed-node"), await Signals.Next("failed-node"), await Signals.Next("failed-node") };
+        Assert.Equal(["acquired", "blocked", "recover_dead_"], runs.Select(name => name.StartsWith("recover_dead_") ? "recover_dead_" : name).Order());
+    }
 
     // Job 16 across nodes: a non-concurrent job's trigger acquired by another node is blocked when
     // the job fires, and released when that firing completes.
@@ -32,9 +97,9 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.Equal(TriggerState.Normal, await a.Scheduler.GetTriggerState(onB[0].Key));
     }
 
-    // Job 25: a node that died holding a running job that requests recovery; the node that starts
-    // next fires the job again as recovering, and the finished one-shot trigger and then its
-    // non-durable job leave the store.
+    // Job 25: the instance a node left behind, with a running job that requests recovery, is
+    // recovered when the next node starts; the job runs again as recovering, and the finished
+    // one-shot trigger and then its non-durable job leave the store.
     [Fact]
     public async Task Recovery_reruns_a_dead_node_job_and_removes_its_finished_trigger_and_job()
     {
@@ -50,5 +115,43 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.StartsWith("recover_dead_", await Signals.Next("recovered"));
         for (var i = 0; i < 100 && await survivor.Scheduler.Exists(job.Key); i++) await Task.Delay(100);
         Assert.False(await survivor.Scheduler.Exists(job.Key));
+    }
+
+    // Job 21: an automatic pin is claimed by the node that fires the trigger, an explicit pin to a
+    // live node holds, and a pin to a node that is not live does not.
+    [Fact]
+    public async Task Preferred_nodes_are_claimed_held_and_released()
+    {
+        var prefix = Node.NewPrefix();
+        await using var a = await Node.Start(server, prefix, start: false, instanceId: "a");
+        await using var b = await Node.Start(server, prefix, start: false, instanceId: "b");
+        await a.Store.SchedulerStarted();
+        await b.Store.SchedulerStarted();
+        var job = Jobs.Signal("unused").Build();
+        ITrigger Pinned(string name, PreferredNode node) => TriggerBuilder.Create().WithIdentity(name).ForJob(job).StartNow()
+            .WithPreferredNode(node).WithSimpleSchedule(s => s.WithInterval(TimeSpan.FromSeconds(1)).RepeatForever()).Build();
+        await a.Scheduler.ScheduleJob(job, [Pinned("auto", PreferredNode.Auto), Pinned("b", PreferredNode.For("b")), Pinned("gone", PreferredNode.For("gone"))],
+            new ScheduleJobOptions());
+
+        var onA = await a.Store.AcquireNextTriggers(Due(5));
+        Assert.Equal(["auto", "gone"], onA.Select(t => t.Key.Name).Order());
+        await a.Store.TriggersFired(onA);
+        Assert.Equal("a", (await a.Scheduler.GetTrigger(new TriggerKey("auto")))!.PreferredNode.Node);
+        Assert.Equal(["b"], (await b.Store.AcquireNextTriggers(Due(5))).Select(t => t.Key.Name));
+    }
+
+    // Job 26: several schedulers on one server fire each occurrence exactly once.
+    [Fact]
+    public async Task Several_schedulers_fire_each_occurrence_once()
+    {
+        var prefix = Node.NewPrefix();
+        await using var a = await Node.Start(server, prefix, instanceId: "a");
+        await using var b = await Node.Start(server, prefix, instanceId: "b");
+        await using var c = await Node.Start(server, prefix, instanceId: "c");
+        var job = Jobs.Signal("cluster-once").Build();
+        await a.Scheduler.ScheduleJob(job, TriggerBuilder.Create().ForJob(job).StartNow()
+            .WithSimpleSchedule(s => s.WithInterval(TimeSpan.FromMilliseconds(500)).WithRepeatCount(5)).Build());
+        for (var run = 0; run < 6; run++) await Signals.Next("cluster-once");
+        Assert.Empty(await Signals.During("cluster-once", 2));
     }
 }

@@ -2,6 +2,7 @@ using Elladex.Persistence.Scheduler.Builders.Options;
 using Microsoft.Extensions.DependencyInjection;
 using Quartz;
 using Quartz.Extensibility;
+using StackExchange.Redis;
 
 namespace Elladex.Persistence.Scheduler.Valkey.Tests;
 
@@ -27,11 +28,11 @@ internal sealed class Node : IAsyncDisposable
 
     public static async Task<Node> Start(ValkeyServer server, string prefix,
         Action<ValkeyJobStoreOptions>? options = null, Action<IQuartzBuilder>? quartz = null, bool start = true,
-        string? instanceId = null)
+        string? instanceId = null, IConnectionMultiplexer? multiplexer = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddSingleton(server.Multiplexer);
+        services.AddSingleton(multiplexer ?? server.Multiplexer);
         new QuartzOptionBuilder(services).UseValkey(o =>
         {
             o.KeyPrefix = prefix;
