@@ -7,9 +7,6 @@ namespace Elladex.Persistence.Scheduler.Valkey.Tests;
 [Collection(ValkeyCollection.Name)]
 public sealed class ClusterTests(ValkeyServer server)
 {
-    private static TriggerAcquisitionRequest Due(int maxCount = 1) =>
-        new() { NoLaterThan = DateTimeOffset.UtcNow.AddSeconds(5), MaxCount = maxCount };
-
     private static void Short(ValkeyJobStoreOptions options) =>
         (options.NodeCheckInInterval, options.NodeFailureThreshold) = (TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3));
 
@@ -66,7 +63,7 @@ public sealed class ClusterTests(ValkeyServer server)
             ], new ScheduleJobOptions());
             await dead.Scheduler.ScheduleJob(other, TriggerBuilder.Create().WithIdentity("acquired").ForJob(other).StartAt(now.AddSeconds(1)).Build());
             Assert.NotNull(await dead.FireNext());
-            Assert.Equal("acquired", Assert.Single(await dead.Store.AcquireNextTriggers(Due(5))).Key.Name);
+            Assert.Equal("acquired", Assert.Single(await dead.Store.AcquireNextTriggers(Node.Due(5))).Key.Name);
         });
 
         await using var survivor = await Node.Start(server, prefix, Short, instanceId: "survivor");
@@ -87,8 +84,8 @@ public sealed class ClusterTests(ValkeyServer server)
         var t2 = TriggerBuilder.Create().WithIdentity("t2").ForJob(job).StartNow().Build();
         await a.Scheduler.ScheduleJob(job, [t1, t2], new ScheduleJobOptions());
 
-        var onA = await a.Store.AcquireNextTriggers(Due());
-        var onB = await b.Store.AcquireNextTriggers(Due());
+        var onA = await a.Store.AcquireNextTriggers(Node.Due());
+        var onB = await b.Store.AcquireNextTriggers(Node.Due());
         var fired = (await a.Store.TriggersFired(onA))[0].TriggerFiredBundle!;
         Assert.Null((await b.Store.TriggersFired(onB))[0].TriggerFiredBundle);
         Assert.Equal(TriggerState.Blocked, await a.Scheduler.GetTriggerState(onB[0].Key));
@@ -133,11 +130,11 @@ public sealed class ClusterTests(ValkeyServer server)
         await a.Scheduler.ScheduleJob(job, [Pinned("auto", PreferredNode.Auto), Pinned("b", PreferredNode.For("b")), Pinned("gone", PreferredNode.For("gone"))],
             new ScheduleJobOptions());
 
-        var onA = await a.Store.AcquireNextTriggers(Due(5));
+        var onA = await a.Store.AcquireNextTriggers(Node.Due(5));
         Assert.Equal(["auto", "gone"], onA.Select(t => t.Key.Name).Order());
         await a.Store.TriggersFired(onA);
         Assert.Equal("a", (await a.Scheduler.GetTrigger(new TriggerKey("auto")))!.PreferredNode.Node);
-        Assert.Equal(["b"], (await b.Store.AcquireNextTriggers(Due(5))).Select(t => t.Key.Name));
+        Assert.Equal(["b"], (await b.Store.AcquireNextTriggers(Node.Due(5))).Select(t => t.Key.Name));
     }
 
     // Job 26: several schedulers on one server fire each occurrence exactly once.

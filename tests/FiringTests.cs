@@ -271,7 +271,7 @@ public sealed class FiringTests(ValkeyServer server)
 
         for (var failure = 1; failure <= 2; failure++)
         {
-            var acquired = Assert.Single(await node.Store.AcquireNextTriggers(new TriggerAcquisitionRequest { NoLaterThan = Now.AddSeconds(5), MaxCount = 1 }));
+            var acquired = Assert.Single(await node.Store.AcquireNextTriggers(Node.Due()));
             var throwing = new ThrowingTrigger(acquired);
             Assert.NotNull((await node.Store.TriggersFired([throwing]))[0].Exception);
             await node.Store.ReleaseAcquiredTrigger(acquired);

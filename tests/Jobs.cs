@@ -36,8 +36,8 @@ internal static class Signals
 internal static class Jobs
 {
     /// <summary>
-    /// A job whose runs signal <paramref name="channel" />; data "sleepN" delays run N by that many
-    /// milliseconds before it signals, and "failN" makes run N throw after it signals.
+    /// A job whose runs signal <paramref name="channel" />; data "failN" makes run N throw after it
+    /// signals.
     /// </summary>
     public static JobBuilder<SignalJob> Signal(string channel) =>
         JobBuilder.Create<SignalJob>().WithIdentity(Guid.NewGuid().ToString("N")).UsingJobData("signal", channel);
@@ -45,13 +45,13 @@ internal static class Jobs
 
 internal class SignalJob : IJob
 {
-    public async ValueTask Execute(IJobExecutionContext context, CancellationToken cancellationToken)
+    public ValueTask Execute(IJobExecutionContext context, CancellationToken cancellationToken)
     {
         var data = context.MergedJobDataMap;
         var channel = data.GetString("signal")!;
         var run = Signals.CountRun(channel);
-        if (data.ContainsKey("sleep" + run)) await Task.Delay(data.GetInt("sleep" + run), CancellationToken.None);
         Signals.Of(channel).Writer.TryWrite(context.Trigger.Key.Name);
         if (data.ContainsKey("fail" + run)) throw new JobExecutionException("planned failure of run " + run);
+        return default;
     }
 }

@@ -26,6 +26,10 @@ internal sealed class Node : IAsyncDisposable
 
     public static string NewPrefix() => Guid.NewGuid().ToString("N");
 
+    /// <summary>A request for up to <paramref name="maxCount" /> triggers due within <paramref name="seconds" />.</summary>
+    public static TriggerAcquisitionRequest Due(int maxCount = 1, double seconds = 5) =>
+        new() { NoLaterThan = DateTimeOffset.UtcNow.AddSeconds(seconds), MaxCount = maxCount };
+
     public static async Task<Node> Start(ValkeyServer server, string prefix,
         Action<ValkeyJobStoreOptions>? options = null, Action<IQuartzBuilder>? quartz = null, bool start = true,
         string? instanceId = null, IConnectionMultiplexer? multiplexer = null)
@@ -53,10 +57,7 @@ internal sealed class Node : IAsyncDisposable
     /// scheduler's thread does; null when it is not fired.</summary>
     public async Task<TriggerFiredBundle?> FireNext(double seconds = 5)
     {
-        var acquired = await Store.AcquireNextTriggers(new TriggerAcquisitionRequest
-        {
-            NoLaterThan = DateTimeOffset.UtcNow.AddSeconds(seconds), MaxCount = 1
-        });
+        var acquired = await Store.AcquireNextTriggers(Due(seconds: seconds));
         return acquired.Count == 0 ? null : (await Store.TriggersFired(acquired))[0].TriggerFiredBundle;
     }
 
