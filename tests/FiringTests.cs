@@ -160,16 +160,15 @@ public sealed class FiringTests(ValkeyServer server)
         var scheduler = node.Scheduler;
         var job = Jobs.Signal("unused").StoreDurably().Build();
         await scheduler.ScheduleJob(job, [Repeating(job, "a"), Repeating(job, "b")], new ScheduleJobOptions());
-        async Task<(TriggerState, TriggerState)> States() =>
-            (await scheduler.GetTriggerState(new TriggerKey("a")), await scheduler.GetTriggerState(new TriggerKey("b")));
+        var (a, b) = (new TriggerKey("a"), new TriggerKey("b"));
 
         await node.Complete((await node.FireNext())!, SchedulerInstruction.SetTriggerComplete);
-        Assert.Equal((TriggerState.Complete, TriggerState.Normal), await States());
+        Assert.Equal((TriggerState.Complete, TriggerState.Normal), await node.States(a, b));
         await node.Complete((await node.FireNext())!, SchedulerInstruction.SetAllJobTriggersError);
-        Assert.Equal((TriggerState.Error, TriggerState.Error), await States());
-        await scheduler.ResetTriggersFromErrorState([new TriggerKey("a"), new TriggerKey("b")]);
+        Assert.Equal((TriggerState.Error, TriggerState.Error), await node.States(a, b));
+        await scheduler.ResetTriggersFromErrorState([a, b]);
         await node.Complete((await node.FireNext(7200))!, SchedulerInstruction.SetAllJobTriggersComplete);
-        Assert.Equal((TriggerState.Complete, TriggerState.Complete), await States());
+        Assert.Equal((TriggerState.Complete, TriggerState.Complete), await node.States(a, b));
 
         await scheduler.ScheduleJob(Repeating(job, "c"));
         await node.Complete((await node.FireNext(7200))!, SchedulerInstruction.DeleteTrigger);

@@ -61,6 +61,10 @@ internal sealed class Node : IAsyncDisposable
         return acquired.Count == 0 ? null : (await Store.TriggersFired(acquired))[0].TriggerFiredBundle;
     }
 
+    /// <summary>The states of two triggers, as the scheduler reports them.</summary>
+    public async Task<(TriggerState, TriggerState)> States(TriggerKey first, TriggerKey second) =>
+        (await Scheduler.GetTriggerState(first), await Scheduler.GetTriggerState(second));
+
     public ValueTask Complete(TriggerFiredBundle fired, SchedulerInstruction instruction) =>
         Store.FiringComplete(new TriggeredJobCompleteContext
         {

@@ -21,35 +21,33 @@ public sealed class PauseTests(ValkeyServer server)
         var t2 = TriggerBuilder.Create().WithIdentity("t2", "tg2").ForJob(job2).StartAt(later).Build();
         await scheduler.ScheduleJob(job1, t1);
         await scheduler.ScheduleJob(job2, t2);
-        async Task<(TriggerState, TriggerState)> States() =>
-            (await scheduler.GetTriggerState(t1.Key), await scheduler.GetTriggerState(t2.Key));
         var bothNormal = (TriggerState.Normal, TriggerState.Normal);
 
         Assert.True(await scheduler.PauseTriggerWith(t1.Key, Details("trigger")));
-        Assert.Equal((TriggerState.Paused, TriggerState.Normal), await States());
+        Assert.Equal((TriggerState.Paused, TriggerState.Normal), await node.States(t1.Key, t2.Key));
         Assert.Equal(("trigger", "ops"), ((await scheduler.GetTriggerPause(t1.Key))!.Reason, (await scheduler.GetTriggerPause(t1.Key))!.RequestedBy));
         Assert.True(await scheduler.ResumeTrigger(t1.Key));
         Assert.Null(await scheduler.GetTriggerPause(t1.Key));
 
         Assert.Equal(["tg2"], await scheduler.PauseTriggerGroupsWith(GroupMatcher<TriggerKey>.GroupEquals("tg2"), Details("group")));
-        Assert.Equal((TriggerState.Normal, TriggerState.Paused), await States());
+        Assert.Equal((TriggerState.Normal, TriggerState.Paused), await node.States(t1.Key, t2.Key));
         Assert.Equal("group", (await scheduler.GetTriggerGroupPause("tg2"))!.Reason);
         await scheduler.ResumeTriggerGroups(GroupMatcher<TriggerKey>.GroupEquals("tg2"));
-        Assert.Equal(bothNormal, await States());
+        Assert.Equal(bothNormal, await node.States(t1.Key, t2.Key));
 
         Assert.True(await scheduler.PauseJob(job1.Key));
-        Assert.Equal((TriggerState.Paused, TriggerState.Normal), await States());
+        Assert.Equal((TriggerState.Paused, TriggerState.Normal), await node.States(t1.Key, t2.Key));
         await scheduler.ResumeJob(job1.Key);
         Assert.Equal(["jg2"], await scheduler.PauseJobGroupsWith(GroupMatcher<JobKey>.GroupEquals("jg2"), Details("jobs")));
-        Assert.Equal((TriggerState.Normal, TriggerState.Paused), await States());
+        Assert.Equal((TriggerState.Normal, TriggerState.Paused), await node.States(t1.Key, t2.Key));
         Assert.Equal("jobs", (await scheduler.GetJobGroupPause("jg2"))!.Reason);
         await scheduler.ResumeJobGroups(GroupMatcher<JobKey>.GroupEquals("jg2"));
         Assert.Null(await scheduler.GetJobGroupPause("jg2"));
 
         await scheduler.PauseAll();
-        Assert.Equal((TriggerState.Paused, TriggerState.Paused), await States());
+        Assert.Equal((TriggerState.Paused, TriggerState.Paused), await node.States(t1.Key, t2.Key));
         await scheduler.ResumeAll();
-        Assert.Equal(bothNormal, await States());
+        Assert.Equal(bothNormal, await node.States(t1.Key, t2.Key));
     }
 
     // Rule: a pause record keeps its reason and requester cut to their maximum lengths.

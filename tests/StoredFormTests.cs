@@ -85,19 +85,18 @@ public sealed class StoredFormTests(ValkeyServer server)
         ITrigger Hourly(string name) => TriggerBuilder.Create().WithIdentity(name).ForJob(job).StartNow()
             .WithSimpleSchedule(s => s.WithInterval(TimeSpan.FromHours(1)).RepeatForever()).Build();
         await scheduler.ScheduleJob(job, [Hourly("a"), Hourly("b")], new ScheduleJobOptions());
-        async Task<(TriggerState, TriggerState)> States() =>
-            (await scheduler.GetTriggerState(new TriggerKey("a")), await scheduler.GetTriggerState(new TriggerKey("b")));
+        var (a, b) = (new TriggerKey("a"), new TriggerKey("b"));
 
         var fired = (await node.FireNext())!;
-        Assert.Equal((TriggerState.Executing, TriggerState.Blocked), await States());
-        await scheduler.PauseTrigger(new TriggerKey("b"));
-        Assert.Equal((TriggerState.Executing, TriggerState.Paused), await States());
-        await scheduler.ResumeTrigger(new TriggerKey("b"));
-        Assert.Equal((TriggerState.Executing, TriggerState.Blocked), await States());
-        await scheduler.PauseTrigger(new TriggerKey("b"));
+        Assert.Equal((TriggerState.Executing, TriggerState.Blocked), await node.States(a, b));
+        await scheduler.PauseTrigger(b);
+        Assert.Equal((TriggerState.Executing, TriggerState.Paused), await node.States(a, b));
+        await scheduler.ResumeTrigger(b);
+        Assert.Equal((TriggerState.Executing, TriggerState.Blocked), await node.States(a, b));
+        await scheduler.PauseTrigger(b);
         await node.Complete(fired, SchedulerInstruction.NoInstruction);
-        Assert.Equal((TriggerState.Normal, TriggerState.Paused), await States());
-        await scheduler.ResumeTrigger(new TriggerKey("b"));
-        Assert.Equal((TriggerState.Normal, TriggerState.Normal), await States());
+        Assert.Equal((TriggerState.Normal, TriggerState.Paused), await node.States(a, b));
+        await scheduler.ResumeTrigger(b);
+        Assert.Equal((TriggerState.Normal, TriggerState.Normal), await node.States(a, b));
     }
 }
