@@ -137,6 +137,27 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.Equal(["b"], (await b.Store.AcquireNextTriggers(Node.Due(5))).Select(t => t.Key.Name));
     }
 
+    // Job 26: an acquisition that is no longer the node's own (its trigger replaced and acquired
+    // again by another node) neither fires nor undoes the newer acquisition, which fires.
+    [Fact]
+    public async Task Stale_acquisition_is_neither_fired_nor_released()
+    {
+        var prefix = Node.NewPrefix();
+        await using var a = await Node.Start(server, prefix, start: false, instanceId: "a");
+        await using var b = await Node.Start(server, prefix, start: false, instanceId: "b");
+        var job = Jobs.Signal("unused").Build();
+        ITrigger Every() => TriggerBuilder.Create().WithIdentity("t").ForJob(job).StartNow()
+            .WithSimpleSchedule(s => s.WithInterval(TimeSpan.FromSeconds(1)).RepeatForever()).Build();
+        await a.Scheduler.ScheduleJob(job, Every());
+        var stale = await a.Store.AcquireNextTriggers(Node.Due());
+        await a.Scheduler.RescheduleJob(stale[0].Key, Every());
+        var newer = await b.Store.AcquireNextTriggers(Node.Due());
+
+        Assert.Null((await a.Store.TriggersFired(stale))[0].TriggerFiredBundle);
+        await a.Store.ReleaseAcquiredTrigger(stale[0]);
+        Assert.NotNull((await b.Store.TriggersFired(newer))[0].TriggerFiredBundle);
+    }
+
     // Job 26: several schedulers on one server fire each occurrence exactly once.
     [Fact]
     public async Task Several_schedulers_fire_each_occurrence_once()

@@ -659,9 +659,10 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         ReleaseExecution(trigger.Key, trigger.FireInstanceId!);
 
         var tw = FindTrigger(trigger.Key);
-        // Only a trigger still Acquired goes back to Waiting. A trigger paused or completed
-        // meanwhile keeps its state.
-        if (tw != null && tw.State == StoredTriggerState.Acquired)
+        // Only a trigger still Acquired by this acquisition (same fire instance id) goes back to
+        // Waiting. A trigger paused, completed or acquired again meanwhile keeps its state.
+        if (tw != null && tw.State == StoredTriggerState.Acquired
+            && tw.Trigger.FireInstanceId == trigger.FireInstanceId)
         {
             tw.State = StoredTriggerState.Waiting;
             tw.AcquiredBy = null;
@@ -688,8 +689,8 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 continue;
             }
             // A trigger that was paused, released or recovered after acquisition is no longer
-            // Acquired and does not fire.
-            if (tw.State != StoredTriggerState.Acquired)
+            // Acquired, and one acquired again since has another fire instance id; neither fires.
+            if (tw.State != StoredTriggerState.Acquired || tw.Trigger.FireInstanceId != trigger.FireInstanceId)
             {
                 results.Add(TriggerFiredResult.NotFired);
                 continue;
