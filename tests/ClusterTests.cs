@@ -94,6 +94,25 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.Equal(TriggerState.Normal, await a.Scheduler.GetTriggerState(onB[0].Key));
     }
 
+    // Job 17 across nodes: a CancelPrevious trigger whose firing runs on another node is held back
+    // rather than fired beside it, and fires once that firing completes.
+    [Fact]
+    public async Task Cancel_previous_trigger_waits_for_its_firing_on_another_node()
+    {
+        var prefix = Node.NewPrefix();
+        await using var a = await Node.Start(server, prefix, start: false, instanceId: "a");
+        await using var b = await Node.Start(server, prefix, start: false, instanceId: "b");
+        var job = Jobs.Signal("unused").Build();
+        await a.Scheduler.ScheduleJob(job, TriggerBuilder.Create().WithIdentity("t").ForJob(job).StartNow()
+            .WithOverlapPolicy(OverlapPolicy.CancelPrevious).WithSimpleSchedule(s => s.WithInterval(TimeSpan.FromSeconds(1)).RepeatForever()).Build());
+        var running = (await a.FireNext())!;
+
+        Assert.Null(await b.FireNext());
+        Assert.Null(await b.FireNext());
+        await a.Complete(running, SchedulerInstruction.NoInstruction);
+        Assert.NotNull(await b.FireNext());
+    }
+
     // Job 25: the instance a node left behind, with a running job that requests recovery, is
     // recovered when the next node starts; the job runs again as recovering, and the finished
     // one-shot trigger and then its non-durable job leave the store.

@@ -723,7 +723,9 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             var skipForOverlap = false;
             // Overlap handling applies only to a first attempt of a job that allows concurrent
             // runs, and only while the trigger has a recorded execution. Skip declines the firing.
-            // CancelPrevious lets it run and reports the executions it replaces.
+            // CancelPrevious lets it run and reports this node's executions it replaces; while one
+            // runs on another node, the trigger is held back as BufferOne holds it, out of the
+            // index as Blocked until ReleaseOverlapBlock, and declined.
             if ((policy == OverlapPolicy.Skip || policy == OverlapPolicy.CancelPrevious)
                 && trigger.RetryAttempt == 0
                 && !jw.JobDetail.ConcurrentExecutionDisallowed
@@ -732,8 +734,20 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 if (policy == OverlapPolicy.Skip)
                     skipForOverlap = true;
                 else
-                    // Исполнения, которые вытесняет это срабатывание.
-                    supersededFireInstanceIds = [.. Executions(tw.TriggerKey).All().Keys];
+                {
+                    // Исполнения этого узла, которые вытесняет это срабатывание.
+                    var executions = Executions(tw.TriggerKey).All();
+                    supersededFireInstanceIds = [.. executions.Where(execution => StoreCodec.DeserializeFireInstance(execution.Value)
+                        .SchedulerInstanceId == InstanceId).Select(execution => execution.Key)];
+                    if (supersededFireInstanceIds.Count < executions.Count)
+                    {
+                        tw.State = StoredTriggerState.Blocked;
+                        tw.AcquiredBy = null;
+                        TimeRemove(tw);
+                        results.Add(TriggerFiredResult.Declined);
+                        continue;
+                    }
+                }
             }
 
             // A pre-firing copy is kept only when a calendar is involved or the trigger type is
@@ -1042,12 +1056,12 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             BlockedJobs.Remove(StoreKeys.Member(jobDetail.Key));
         }
 
-        // Триггер с политикой BufferOne ждал завершения этого исполнения.
-        if (trigger.OverlapPolicy == OverlapPolicy.BufferOne
+        // Триггер с политикой BufferOne или CancelPrevious ждал завершения этого исполнения.
+        if (trigger.OverlapPolicy is OverlapPolicy.BufferOne or OverlapPolicy.CancelPrevious
             && !jobDetail.ConcurrentExecutionDisallowed)
         {
-            // Non-concurrent jobs were unblocked above. BufferOne only needs releasing for jobs that
-            // allow concurrent runs.
+            // Non-concurrent jobs were unblocked above. BufferOne and CancelPrevious only need
+            // releasing for jobs that allow concurrent runs.
             ReleaseOverlapBlock(trigger.Key);
         }
 
