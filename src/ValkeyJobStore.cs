@@ -173,11 +173,11 @@ public sealed class ValkeyJobStore : IJobStore {
                         return session.RecoverFailedNodes(options.NodeFailureThreshold, false);
                     }, cancellationToken).ConfigureAwait(false);
                     // A signal is sent only when at least one item was recovered, so idle ticks do
-                    // not wake the scheduler.
-                    if (recovered > 0) {
+                    // not wake the scheduler, and only to a signaler the store was given.
+                    if (recovered > 0 && signaler is not null) {
                         // The signal carries no candidate time and wakes the scheduler to re-read
                         // the store after recovery.
-                        await signaler!.SignalSchedulingChange(null, cancellationToken).ConfigureAwait(false);
+                        await signaler.SignalSchedulingChange(null, cancellationToken).ConfigureAwait(false);
                     }
                 } catch (Exception e) when (e is not OperationCanceledException) {
                     logger.LogError(e, "Отметка узла {InstanceId} или проверка кластера завершились ошибкой", InstanceId);
@@ -260,8 +260,10 @@ public sealed class ValkeyJobStore : IJobStore {
 
         // Events are raised only when the action and Commit both succeed. If raising fails, the
         // write is already committed, so the caller gets an exception even though the data was
-        // stored.
-        await session.Pending.Raise(signaler, cancellationToken).ConfigureAwait(false);
+        // stored. A store given no signaler raises none.
+        if (signaler is not null) {
+            await session.Pending.Raise(signaler, cancellationToken).ConfigureAwait(false);
+        }
         return result;
     }
 
