@@ -11,7 +11,7 @@ internal static class QuartzInternals
     /// Copies the entries into a new map, so adding or removing keys later on either map leaves the
     /// other unchanged; values themselves are shared.
     /// </summary>
-    public static JobDataMap CloneMap(JobDataMap map) => new((IDictionary<string, object>)map);
+    public static JobDataMap CloneMap(JobDataMap map) => new(map);
 
     private static readonly Func<TriggerBase, bool> retryAttemptCleared = typeof(TriggerBase)
         .GetProperty("RetryAttemptCleared", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!

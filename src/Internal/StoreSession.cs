@@ -437,7 +437,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             cal = FindCalendar(tw.Trigger.CalendarName);
 
         // Пропуск фиксируется копией триггера до обновления его времени.
-        Pending.RecordMisfire(((ITrigger)tw.Trigger).Clone());
+        Pending.RecordMisfire(tw.Trigger.Clone());
 
         var oldNextFireTime = nextFireTimeUtc;
         // The clock is read again, unshifted, so the distance to the new fire time is measured
@@ -621,7 +621,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             tw.AcquiredBy = InstanceId;
 
             // A clone is returned, so the caller's changes do not reach the session's stored copy.
-            triggers.Add((IOperableTrigger)((ITrigger)tw.Trigger).Clone());
+            triggers.Add((IOperableTrigger)tw.Trigger.Clone());
 
             if (triggers.Count == request.MaxCount)
                 break;
@@ -754,7 +754,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             // not a built-in Quartz one. FailFire restores the trigger from this copy. Without it,
             // the trigger keeps whatever Triggered changed.
             var unfired = calendar != null || !IsQuartzTrigger(tw.Trigger)
-                ? (IOperableTrigger)((ITrigger)tw.Trigger).Clone()
+                ? (IOperableTrigger)tw.Trigger.Clone()
                 : null;
             var prevFiredTime = trigger.PreviousFireTimeUtc;
             DateTimeOffset? recordedFailure;
@@ -1159,7 +1159,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     {
         // The clone captures the skipped fire time for the skip event before Triggered advances
         // the trigger.
-        var clonedTrigger = ((ITrigger)tw.Trigger).Clone();
+        var clonedTrigger = tw.Trigger.Clone();
         var mutableNextFireTime = tw.Trigger.NextFireTimeUtc;
 
         // Leaves the index before Triggered, since the index score depends on the fire time being
@@ -1179,7 +1179,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         {
             tw.State = StoredTriggerState.Complete;
             tw.AcquiredBy = null;
-            Pending.RecordFinalized(((ITrigger)tw.Trigger).Clone());
+            Pending.RecordFinalized(tw.Trigger.Clone());
         }
         else
         {
@@ -2069,10 +2069,10 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             match.Trigger.RetryPolicy?.ToStoredString(),
             match.Trigger.RetryAttempt)
             {
-                ContinuesAfter = ((ITrigger)match.Trigger).Continuation.Parent,
-                ContinuationCondition = ((ITrigger)match.Trigger).Continuation.IsNone
+                ContinuesAfter = match.Trigger.Continuation.Parent,
+                ContinuationCondition = match.Trigger.Continuation.IsNone
                     ? null
-                    : ((ITrigger)match.Trigger).Continuation.When,
+                    : match.Trigger.Continuation.When,
                 OverlapPolicy = match.Trigger.OverlapPolicy,
                 Pause = match.Pause,
             });
@@ -2401,7 +2401,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 foreach (var trigger in triggers)
                 {
                     if (TriggerExists(trigger.Key))
-                        throw new ObjectAlreadyExistsException((ITrigger)trigger);
+                        throw new ObjectAlreadyExistsException(trigger);
                 }
             }
         }
@@ -2437,7 +2437,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         if (tw != null)
         {
             if (onConflict == TriggerConflict.Throw)
-                throw new ObjectAlreadyExistsException((ITrigger)trigger);
+                throw new ObjectAlreadyExistsException(trigger);
 
             // KeepsExisting returns true only when the existing trigger has a next fire time, so
             // the value read here is present.
@@ -2496,13 +2496,13 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             EnsureContinuationParentExists(trigger, null);
 
         // Сохраняется клон, чтобы вызывающий не менял записанное.
-        var tw = new TriggerWrapper((IOperableTrigger)((ITrigger)trigger).Clone());
+        var tw = new TriggerWrapper((IOperableTrigger)trigger.Clone());
 
         var existingTriggerWrapper = FindTrigger(tw.TriggerKey);
         if (existingTriggerWrapper != null)
         {
             if (!replace)
-                throw new ObjectAlreadyExistsException((ITrigger)trigger);
+                throw new ObjectAlreadyExistsException(trigger);
 
             // A replacement without its own previous fire time inherits the old one.
             if (tw.Trigger.PreviousFireTimeUtc == null
@@ -2529,7 +2529,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         StoreTriggerWrapper(tw);
 
         // Продолжение ждёт завершения родителя вне очереди срабатываний.
-        var parent = ((ITrigger)tw.Trigger).Continuation.Parent;
+        var parent = tw.Trigger.Continuation.Parent;
         // A continuation is stored as Awaiting and stays out of the time index until its
         // parent settles it.
         if (parent != null)
@@ -2548,9 +2548,9 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     /// </summary>
     private void EnsureContinuationParentExists(IOperableTrigger trigger, HashSet<TriggerKey>? alsoStored)
     {
-        var parent = ((ITrigger)trigger).Continuation.Parent;
+        var parent = trigger.Continuation.Parent;
         if (parent != null && !TriggerExists(parent) && alsoStored?.Contains(parent) != true)
-            throw new ObjectDoesNotExistException((ITrigger)trigger, parent);
+            throw new ObjectDoesNotExistException(trigger, parent);
     }
 
     private void PlaceScheduledTrigger(TriggerWrapper tw)
@@ -2762,7 +2762,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             // A null or empty map becomes a new empty map.
             trigger.JobDataMap = TriggerUpdateAccessor.JobDataMap(update) != null
                 && TriggerUpdateAccessor.JobDataMap(update)!.Count > 0
-                    ? new JobDataMap((IDictionary<string, object>)TriggerUpdateAccessor.JobDataMap(update)!)
+                    ? new JobDataMap(TriggerUpdateAccessor.JobDataMap(update)!)
                     : new JobDataMap();
         }
 
@@ -2792,7 +2792,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     public IOperableTrigger? GetTrigger(TriggerKey triggerKey)
     {
         var tw = FindTrigger(triggerKey);
-        return tw is null ? null : (IOperableTrigger)((ITrigger)tw.Trigger).Clone();
+        return tw is null ? null : (IOperableTrigger)tw.Trigger.Clone();
     }
 
     public bool ContainsTrigger(TriggerKey triggerKey)
@@ -2811,14 +2811,14 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
             var wrapper = FindTrigger(triggerKey);
             if (wrapper != null)
-                triggers.Add((IOperableTrigger)((ITrigger)wrapper.Trigger).Clone());
+                triggers.Add((IOperableTrigger)wrapper.Trigger.Clone());
         }
         return triggers;
     }
 
     public List<IOperableTrigger> GetTriggersForJob(JobKey jobKey)
     {
-        return [.. GetTriggerWrappersForJob(jobKey).Select(wrapper => (IOperableTrigger)((ITrigger)wrapper.Trigger).Clone())];
+        return [.. GetTriggerWrappersForJob(jobKey).Select(wrapper => (IOperableTrigger)wrapper.Trigger.Clone())];
     }
 
     public TriggerState GetTriggerState(TriggerKey triggerKey)
@@ -2844,7 +2844,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
         // Продолжение, возвращённое из ошибки, срабатывает само по себе: связь с родителем
         // снимается.
-        if (!((ITrigger)tw.Trigger).Continuation.IsNone)
+        if (!tw.Trigger.Continuation.IsNone)
         {
             ForgetContinuation(tw);
             var nowUtc = Now;
@@ -3307,7 +3307,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
     private void RemoveContinuation(TriggerWrapper tw)
     {
-        var parent = ((ITrigger)tw.Trigger).Continuation.Parent;
+        var parent = tw.Trigger.Continuation.Parent;
         if (parent != null)
             ContinuationsOf(parent).Remove(StoreKeys.Member(tw.TriggerKey));
     }
@@ -3338,7 +3338,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
             // A continuation may name several conditions. One that does not match this outcome is
             // discarded together with the chain waiting on it.
-            if (((ITrigger)tw.Trigger).Continuation.When.HasFlag(condition))
+            if (tw.Trigger.Continuation.When.HasFlag(condition))
                 ReleaseContinuation(tw);
             else
                 DiscardContinuation(tw);
@@ -3354,7 +3354,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
             // Only an OnAnyOutcome continuation runs after its parent is deleted. The others move to
             // Error.
-            if (((ITrigger)tw.Trigger).Continuation.When == ContinuationCondition.OnAnyOutcome)
+            if (tw.Trigger.Continuation.When == ContinuationCondition.OnAnyOutcome)
             {
                 ReleaseContinuation(tw);
             }
