@@ -816,7 +816,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 JobDetail = mutableJobDetail,
                 Trigger = trigger,
                 Calendar = calendar,
-                Recovering = tw.TriggerKey.Group == "RECOVERING_JOBS",
+                Recovering = tw.TriggerKey.Group == SchedulerConstants.DefaultRecoveryGroup,
                 FireTimeUtc = Now,
                 ScheduledFireTimeUtc = recordedFailure ?? trigger.PreviousFireTimeUtc,
                 PreviousFireTimeUtc = prevFiredTime,
@@ -971,7 +971,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 var entry = StoreCodec.DeserializeFireInstance(value) with
                 {
                     Progress = progress.Percent,
-                    ProgressMessage = Truncate(progress.Message, 250),
+                    ProgressMessage = Truncate(progress.Message, FireInstanceProgress.MaxMessageLength),
                 };
                 executions.Set(fireInstanceId, StoreCodec.SerializeFireInstance(entry));
                 return;
@@ -2945,12 +2945,13 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     internal static PauseInfo? RecordPause(PauseDetails? details, DateTimeOffset pausedAtUtc)
     {
         // Pause information is kept only when a reason or a requester is given. Reason is cut to
-        // 250 characters and requester to 200.
+        // MaxReasonLength (250) characters and requester to MaxRequestedByLength (200).
         if (details is null
             || (string.IsNullOrWhiteSpace(details.Reason) && string.IsNullOrWhiteSpace(details.RequestedBy)))
             return null;
 
-        return new PauseInfo(Truncate(details.Reason, 250), Truncate(details.RequestedBy, 200), pausedAtUtc);
+        return new PauseInfo(Truncate(details.Reason, PauseDetails.MaxReasonLength),
+            Truncate(details.RequestedBy, PauseDetails.MaxRequestedByLength), pausedAtUtc);
     }
 
     /// <summary>
@@ -3218,28 +3219,28 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     {
         var original = FindTrigger(originalKey)?.Trigger;
         // The recovery group is the one TriggersFired reports as Recovering. The trigger starts at
-        // the original fire time, keeps the original priority or uses 5 when the original is gone,
-        // and AddTrigger throws if the name already exists.
+        // the original fire time, keeps the original priority or uses the default one when the original
+        // is gone, and AddTrigger throws if the name already exists.
         var recovery = (IOperableTrigger)TriggerBuilder.Create()
             .WithIdentity(
                 "recover_" + failedInstanceId + "_" + number.ToString(CultureInfo.InvariantCulture),
-                "RECOVERING_JOBS")
+                SchedulerConstants.DefaultRecoveryGroup)
             .ForJob(job.Key)
             .StartAt(entry.FireTimeUtc)
-            .WithPriority(original != null ? original.Priority : 5)
+            .WithPriority(original != null ? original.Priority : TriggerConstants.DefaultPriority)
             .Build();
 
         var originalData = original?.JobDataMap;
         // The original trigger's data is cloned, then the original key and times are added. The
         // times are Unix milliseconds as invariant strings.
         var jobData = originalData != null ? QuartzInternals.CloneMap(originalData) : new JobDataMap();
-        jobData["QRTZ_FAILED_JOB_ORIG_TRIGGER_NAME"] = originalKey.Name;
-        jobData["QRTZ_FAILED_JOB_ORIG_TRIGGER_GROUP"] = originalKey.Group;
-        jobData["QRTZ_FAILED_JOB_ORIG_TRIGGER_FIRETIME_AS_STRING"] =
+        jobData[SchedulerConstants.FailedJobOriginalTriggerName] = originalKey.Name;
+        jobData[SchedulerConstants.FailedJobOriginalTriggerGroup] = originalKey.Group;
+        jobData[SchedulerConstants.FailedJobOriginalTriggerFireTime] =
             entry.FireTimeUtc.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
         if (entry.ScheduledFireTimeUtc is { } scheduled)
         {
-            jobData["QRTZ_FAILED_JOB_ORIG_TRIGGER_SCHEDULED_FIRETIME_AS_STRING"] =
+            jobData[SchedulerConstants.FailedJobOriginalTriggerScheduledFireTime] =
                 scheduled.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
         }
 
