@@ -502,9 +502,9 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         PrefetchJobsOf(candidates, lean: true);
 
         HashSet<JobKey>? acquiredJobKeysForNoConcurrentExec = null;
-        HashSet<string>? blockedElsewhere = null;
+        HashSet<string>? deferred = null;
 
-        var acquiredMisfireTime = request.NoLaterThan;
+        var noLaterThan = request.NoLaterThan;
         // Execution-group limits count slots already taken by acquired and executing firings, so a
         // new acquisition cannot exceed them.
         var trigExecLimits = request.ExecutionLimits?.CreateSlots(CollectInFlightExecutionGroups());
@@ -554,7 +554,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
             // The index is sorted, so once one trigger is beyond the limit every later one is too.
             // That trigger is put back and the search stops.
-            if (nextFireTime > acquiredMisfireTime)
+            if (nextFireTime > noLaterThan)
             {
                 TimeAdd(tw);
                 break;
@@ -576,16 +576,16 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             // Pinned to another node that is still live. The trigger is deferred, not dropped.
             if (!CanAcquire(tw.Trigger))
             {
-                blockedElsewhere ??= [];
-                blockedElsewhere.Add(StoreKeys.Member(tw.TriggerKey));
+                deferred ??= [];
+                deferred.Add(StoreKeys.Member(tw.TriggerKey));
                 continue;
             }
 
             if (excludedTypeSet != null
                 && excludedTypeSet.Contains(JobTypeName(jobDetail)))
             {
-                blockedElsewhere ??= [];
-                blockedElsewhere.Add(StoreKeys.Member(tw.TriggerKey));
+                deferred ??= [];
+                deferred.Add(StoreKeys.Member(tw.TriggerKey));
                 continue;
             }
 
@@ -598,8 +598,8 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 {
                     // Другой триггер этого задания уже зарезервирован в этом проходе:
                     // триггер вернётся в очередь после цикла.
-                    blockedElsewhere ??= [];
-                    blockedElsewhere.Add(StoreKeys.Member(tw.TriggerKey));
+                    deferred ??= [];
+                    deferred.Add(StoreKeys.Member(tw.TriggerKey));
                     continue;
                 }
             }
@@ -608,8 +608,8 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             if (trigExecLimits != null
                 && !trigExecLimits.TryTake(tw.Trigger.ExecutionGroup, tw.TriggerKey.Group))
             {
-                blockedElsewhere ??= [];
-                blockedElsewhere.Add(StoreKeys.Member(tw.TriggerKey));
+                deferred ??= [];
+                deferred.Add(StoreKeys.Member(tw.TriggerKey));
                 continue;
             }
 
@@ -634,14 +634,14 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 var currentTime = Now;
                 var fireTime = nextFireTime.GetValueOrDefault();
                 var nextTime = currentTime > fireTime ? currentTime : fireTime;
-                acquiredMisfireTime = nextTime + request.TimeWindow;
+                noLaterThan = nextTime + request.TimeWindow;
             }
         }
 
         // Deferred triggers return to the index only now, after the loop has stopped reading it.
-        if (blockedElsewhere != null)
+        if (deferred != null)
         {
-            foreach (var value in blockedElsewhere)
+            foreach (var value in deferred)
             {
                 var wrapper = FindTrigger(StoreKeys.ParseTriggerKey(value));
                 if (wrapper != null)
@@ -757,7 +757,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 ? (IOperableTrigger)tw.Trigger.Clone()
                 : null;
             var prevFiredTime = trigger.PreviousFireTimeUtc;
-            DateTimeOffset? recordedFailure;
+            DateTimeOffset? misfiredFromFireTime;
             DateTimeOffset? prevNextFireTime;
 
             try
@@ -774,7 +774,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
                 // The remembered misfire time is used once, as this firing's scheduled time, and
                 // then cleared.
-                recordedFailure = tw.MisfiredFromFireTimeUtc;
+                misfiredFromFireTime = tw.MisfiredFromFireTimeUtc;
                 tw.MisfiredFromFireTimeUtc = null;
 
                 TimeRemove(tw);
@@ -818,13 +818,11 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                 Calendar = calendar,
                 Recovering = tw.TriggerKey.Group == SchedulerConstants.DefaultRecoveryGroup,
                 FireTimeUtc = Now,
-                ScheduledFireTimeUtc = recordedFailure ?? trigger.PreviousFireTimeUtc,
+                ScheduledFireTimeUtc = misfiredFromFireTime ?? trigger.PreviousFireTimeUtc,
                 PreviousFireTimeUtc = prevFiredTime,
                 NextFireTimeUtc = trigger.NextFireTimeUtc,
                 SupersededFireInstanceIds = supersededFireInstanceIds
             };
-
-            var sjd = bundle.JobDetail;
 
             // Автоматическое закрепление за узлом переходит к узлу, взявшему срабатывание.
             ClaimPinForFiring(tw, trigger);
@@ -832,10 +830,10 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             // For a job that disallows concurrency, every trigger of the job leaves the time index
             // until FiringComplete. Waiting, and Acquired by any node, become Blocked, so no other
             // firing of the job starts; Paused becomes PausedBlocked.
-            if (sjd.ConcurrentExecutionDisallowed)
+            if (mutableJobDetail.ConcurrentExecutionDisallowed)
             {
                 // Все триггеры задания блокируются до завершения исполнения.
-                foreach (var blockedTw in GetTriggerWrappersForJob(sjd.Key))
+                foreach (var blockedTw in GetTriggerWrappersForJob(mutableJobDetail.Key))
                 {
                     if (blockedTw.State is StoredTriggerState.Waiting or StoredTriggerState.Acquired)
                     {
@@ -846,7 +844,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
                         blockedTw.State = StoredTriggerState.PausedBlocked;
                     TimeRemove(blockedTw);
                 }
-                BlockedJobs.Add(StoreKeys.Member(sjd.Key));
+                BlockedJobs.Add(StoreKeys.Member(mutableJobDetail.Key));
             }
             else
             {
@@ -868,7 +866,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
             Executions(tw.TriggerKey).Set(
                 trigger.FireInstanceId!,
                 StoreCodec.SerializeFireInstance(new FireInstanceEntry(
-                    sjd.Key, bundle.FireTimeUtc, prevNextFireTime, trigger.ExecutionGroup,
+                    mutableJobDetail.Key, bundle.FireTimeUtc, prevNextFireTime, trigger.ExecutionGroup,
                     InstanceId, Progress: null, ProgressMessage: null)));
             // A successful firing resets the consecutive failure count.
             ClearFireFailures(tw.TriggerKey);
@@ -1160,7 +1158,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
         // The clone captures the skipped fire time for the skip event before Triggered advances
         // the trigger.
         var clonedTrigger = tw.Trigger.Clone();
-        var mutableNextFireTime = tw.Trigger.NextFireTimeUtc;
+        var skippedFireTime = tw.Trigger.NextFireTimeUtc;
 
         // Leaves the index before Triggered, since the index score depends on the fire time being
         // changed.
@@ -1171,7 +1169,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
         Logger.LogInformation(
             "Срабатывание триггера {TriggerKey} на {FireTime} пропущено: предыдущее ещё выполняется",
-            tw.TriggerKey, mutableNextFireTime);
+            tw.TriggerKey, skippedFireTime);
 
         Pending.RecordSkipped(clonedTrigger);
 
