@@ -1664,8 +1664,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
 
         foreach (var jobKey in allJobKeys)
         {
-            var jobTriggers = GetTriggerKeysForJob(jobKey);
-            foreach (var triggerKey in jobTriggers)
+            foreach (var triggerKey in GetTriggerKeysForJob(jobKey))
             {
                 ResumeTrigger(triggerKey);
             }
@@ -2578,8 +2577,7 @@ internal sealed class StoreSession(IDatabase database, StoreContext context)
     /// </summary>
     private bool IsTriggerGroupPaused(TriggerWrapper tw)
     {
-        var pausedTriggerGroups = PausedTriggerGroups;
-        return pausedTriggerGroups.Contains(tw.TriggerKey.Group) ||
+        return PausedTriggerGroups.Contains(tw.TriggerKey.Group) ||
             (PausedJobGroups.Contains(tw.JobKey.Group) && !ResumedJobsInPausedGroups.Contains(StoreKeys.Member(tw.JobKey)));
     }
 
