@@ -6,7 +6,7 @@ namespace Elladex.Persistence.Scheduler.Valkey.Tests;
 [Collection(ValkeyCollection.Name)]
 public sealed class CalendarTests(ValkeyServer server)
 {
-    // Job 10: calendars added, read, replaced with their triggers updated so they skip the excluded
+    // Calendars added, read, replaced with their triggers updated so they skip the excluded
     // day, and deleted once no trigger uses them.
     [Fact]
     public async Task Calendars_are_stored_and_their_triggers_skip_excluded_days()
@@ -33,7 +33,7 @@ public sealed class CalendarTests(ValkeyServer server)
         Assert.False(await scheduler.Exists("cal"));
     }
 
-    // Job 11: Clear removes every job, trigger and calendar, a calendar in use included.
+    // Clear removes every job, trigger and calendar, a calendar in use included.
     [Fact]
     public async Task Clear_removes_jobs_triggers_and_a_calendar_in_use()
     {

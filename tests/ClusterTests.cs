@@ -33,7 +33,7 @@ public sealed class ClusterTests(ValkeyServer server)
         return seen;
     }
 
-    // Job 24: every checked-in node with its state as its check-ins age, and this node.
+    // Every checked-in node with its state as its check-ins age, and this node.
     [Fact]
     public async Task Cluster_nodes_age_from_alive_to_overdue_to_failed()
     {
@@ -46,7 +46,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.True((await observer.Scheduler.QueryClusterNodes()).Single(n => n.InstanceId == "observer").IsCurrentNode);
     }
 
-    // Job 25: a failed node's acquired trigger returns to the schedule, its running job that requests
+    // A failed node's acquired trigger returns to the schedule, its running job that requests
     // recovery is fired again, and the job's blocked trigger is released.
     [Fact]
     public async Task Failed_node_work_is_recovered_by_a_live_node()
@@ -71,7 +71,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.Equal(["acquired", "blocked", "recover_dead_"], runs.Select(name => name.StartsWith("recover_dead_") ? "recover_dead_" : name).Order());
     }
 
-    // Job 16 across nodes: a non-concurrent job's trigger acquired by another node is blocked when
+    // A non-concurrent job's trigger acquired by another node is blocked when
     // the job fires, and released when that firing completes.
     [Fact]
     public async Task Non_concurrent_job_blocks_its_trigger_acquired_by_another_node()
@@ -94,7 +94,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.Equal(TriggerState.Normal, await a.Scheduler.GetTriggerState(onB[0].Key));
     }
 
-    // Job 17 across nodes: a CancelPrevious trigger whose firing runs on another node is held back
+    // A CancelPrevious trigger whose firing runs on another node is held back
     // rather than fired beside it, and fires once that firing completes.
     [Fact]
     public async Task Cancel_previous_trigger_waits_for_its_firing_on_another_node()
@@ -113,7 +113,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.NotNull(await b.FireNext());
     }
 
-    // Job 25: the instance a node left behind, with a running job that requests recovery, is
+    // The instance a node left behind, with a running job that requests recovery, is
     // recovered when the next node starts; the job runs again as recovering, and the finished
     // one-shot trigger and then its non-durable job leave the store.
     [Fact]
@@ -133,7 +133,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.False(await survivor.Scheduler.Exists(job.Key));
     }
 
-    // Job 21: an automatic pin is claimed by the node that fires the trigger, an explicit pin to a
+    // An automatic pin is claimed by the node that fires the trigger, an explicit pin to a
     // live node holds, and a pin to a node that is not live does not.
     [Fact]
     public async Task Preferred_nodes_are_claimed_held_and_released()
@@ -156,7 +156,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.Equal(["b"], (await b.Store.AcquireNextTriggers(Node.Due(5))).Select(t => t.Key.Name));
     }
 
-    // Job 26: an acquisition that is no longer the node's own (its trigger replaced and acquired
+    // An acquisition that is no longer the node's own (its trigger replaced and acquired
     // again by another node) neither fires nor undoes the newer acquisition, which fires.
     [Fact]
     public async Task Stale_acquisition_is_neither_fired_nor_released()
@@ -177,7 +177,7 @@ public sealed class ClusterTests(ValkeyServer server)
         Assert.NotNull((await b.Store.TriggersFired(newer))[0].TriggerFiredBundle);
     }
 
-    // Job 26: several schedulers on one server fire each occurrence exactly once.
+    // Several schedulers on one server fire each occurrence exactly once.
     [Fact]
     public async Task Several_schedulers_fire_each_occurrence_once()
     {

@@ -22,7 +22,7 @@ public sealed class FiringTests(ValkeyServer server)
             ExecutionLimits = limits, ExcludedJobTypeNames = excluded
         })).Select(t => t.Key.Name).ToList();
 
-    // Job 14: the scheduler fires a one-shot trigger, and on completion the finished trigger and
+    // The scheduler fires a one-shot trigger, and on completion the finished trigger and
     // its non-durable job are removed.
     [Fact]
     public async Task Finished_trigger_and_its_non_durable_job_are_removed_after_firing()
@@ -65,7 +65,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Equal(["o", "s2"], (await Acquire(node, 5, 5)).Order());
     }
 
-    // Job 23: an execution limit in the request counts the group's firings already in flight.
+    // An execution limit in the request counts the group's firings already in flight.
     [Fact]
     public async Task Execution_limit_counts_work_in_flight()
     {
@@ -83,7 +83,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Single(await Acquire(node, 5, 5, limits: limits));
     }
 
-    // Job 15: a misfired trigger is handled by its misfire instruction, and listeners are told.
+    // A misfired trigger is handled by its misfire instruction, and listeners are told.
     [Fact]
     public async Task Misfired_trigger_follows_its_instruction_and_listeners_are_told()
     {
@@ -104,7 +104,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Equal(due.AddHours(1), (await node.Scheduler.GetTrigger(skipped.Key))!.NextFireTimeUtc);
     }
 
-    // Job 16: [DisallowConcurrentExecution] runs the job's triggers one at a time, and
+    // [DisallowConcurrentExecution] runs the job's triggers one at a time, and
     // [PersistJobDataAfterExecution] keeps each run's data change.
     [Fact]
     public async Task Non_concurrent_job_runs_one_at_a_time_and_keeps_its_data()
@@ -121,7 +121,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Equal(2, (await node.Scheduler.GetJobDetail(job.Key))!.JobDataMap.GetInt("count"));
     }
 
-    // Job 17: overlap policies while a firing of the trigger is still running.
+    // Overlap policies while a firing of the trigger is still running.
     [Fact]
     public async Task Overlap_policies_skip_buffer_or_cancel_the_previous_firing()
     {
@@ -151,7 +151,7 @@ public sealed class FiringTests(ValkeyServer server)
         await using (cancel) Assert.Equal([previous.Trigger.FireInstanceId!], next!.SupersededFireInstanceIds!);
     }
 
-    // Job 18: completion instructions delete, complete or put in error the trigger or all of the
+    // Completion instructions delete, complete or put in error the trigger or all of the
     // job's triggers.
     [Fact]
     public async Task Completion_instructions_set_the_trigger_states()
@@ -175,7 +175,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.False(await scheduler.Exists(new TriggerKey("c")));
     }
 
-    // Job 18: a failed run is retried under the trigger's retry policy.
+    // A failed run is retried under the trigger's retry policy.
     [Fact]
     public async Task Failed_run_is_retried_by_its_policy()
     {
@@ -187,7 +187,7 @@ public sealed class FiringTests(ValkeyServer server)
         await Signals.Next("retried");
     }
 
-    // Job 18: a retry queued by one firing survives the completion of another firing of the same
+    // A retry queued by one firing survives the completion of another firing of the same
     // trigger that never retried.
     [Fact]
     public async Task Retry_queued_by_one_firing_survives_another_firing_completing()
@@ -210,7 +210,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Equal(1, (await node.Store.GetTrigger(trigger.Key))!.RetryAttempt);
     }
 
-    // Job 19: continuations start after their parent's matching outcome, the others are discarded,
+    // Continuations start after their parent's matching outcome, the others are discarded,
     // and a deleted parent settles its continuations.
     [Fact]
     public async Task Continuations_follow_their_parent_outcome_or_deletion()
@@ -241,7 +241,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Equal(TriggerState.Error, await scheduler.GetTriggerState(new TriggerKey("veto")));
     }
 
-    // Job 20: progress reported by a running job is seen in QueryFireInstances.
+    // Progress reported by a running job is seen in QueryFireInstances.
     [Fact]
     public async Task Progress_reported_by_a_running_job_is_queried()
     {
@@ -256,7 +256,7 @@ public sealed class FiringTests(ValkeyServer server)
         Assert.Equal((50, "half"), (instance!.Progress, instance.ProgressMessage));
     }
 
-    // Job 22: a firing that throws leaves the trigger as it was, and after MaxConsecutiveFireFailures
+    // A firing that throws leaves the trigger as it was, and after MaxConsecutiveFireFailures
     // failures in a row puts it in Error.
     [Fact]
     public async Task Failing_firing_restores_the_trigger_then_sets_error_at_the_limit()

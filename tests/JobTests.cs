@@ -8,7 +8,7 @@ public sealed class JobTests(ValkeyServer server)
     private static IJobDetail Durable(string name, string group, string? description = null) =>
         JobBuilder.Create<SignalJob>().WithIdentity(name, group).WithDescription(description).StoreDurably().Build();
 
-    // Job 5: jobs added with and without replace, read one or many, checked, deleted by keys and by
+    // Jobs added with and without replace, read one or many, checked, deleted by keys and by
     // group matcher.
     [Fact]
     public async Task Jobs_are_added_read_and_deleted_by_keys_and_by_group()

@@ -7,7 +7,7 @@ public sealed class PauseTests(ValkeyServer server)
 {
     private static PauseDetails Details(string reason) => new() { Reason = reason, RequestedBy = "ops" };
 
-    // Job 12: triggers, trigger groups, jobs, job groups and all are paused, with and without details,
+    // Triggers, trigger groups, jobs, job groups and all are paused, with and without details,
     // their pause records read, and resumed.
     [Fact]
     public async Task Triggers_groups_jobs_and_all_pause_and_resume_with_their_records()

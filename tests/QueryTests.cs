@@ -5,7 +5,7 @@ namespace Elladex.Persistence.Scheduler.Valkey.Tests;
 [Collection(ValkeyCollection.Name)]
 public sealed class QueryTests(ValkeyServer server)
 {
-    // Job 13: each query with its filters and paging.
+    // Each query with its filters and paging.
     [Fact]
     public async Task Queries_filter_and_page()
     {

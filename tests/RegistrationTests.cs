@@ -14,7 +14,7 @@ public sealed class RegistrationTests(ValkeyServer server)
         new ConfigurationBuilder().AddInMemoryCollection(
             values.Select(v => KeyValuePair.Create<string, string?>(ValkeyJobStoreOptions.SectionName + ":" + v.Key, v.Value))).Build();
 
-    // Job 1: UseValkey registers the store; the application's scheduler stores, fires and runs a job.
+    // UseValkey registers the store; the application's scheduler stores, fires and runs a job.
     [Fact]
     public async Task Scheduler_built_through_UseValkey_runs_a_stored_job()
     {
@@ -29,7 +29,7 @@ public sealed class RegistrationTests(ValkeyServer server)
         Assert.Equal("first", await Signals.Next("run"));
     }
 
-    // Job 2: UseValkey(configuration) binds ValkeyClient:Scheduler, and values set in code win.
+    // UseValkey(configuration) binds ValkeyClient:Scheduler, and values set in code win.
     [Fact]
     public async Task UseValkey_binds_the_configuration_section_under_values_set_in_code()
     {
@@ -48,7 +48,7 @@ public sealed class RegistrationTests(ValkeyServer server)
         await scheduler.Shutdown();
     }
 
-    // Job 3: invalid options stop the application's scheduler from starting.
+    // Invalid options stop the application's scheduler from starting.
     [Fact]
     public async Task Invalid_options_stop_the_host_from_starting()
     {
@@ -82,7 +82,7 @@ public sealed class RegistrationTests(ValkeyServer server)
         else Assert.Contains(name, Assert.Throws<OptionsValidationException>(read).Message);
     }
 
-    // Job 4: starting checks this node in, where the other nodes see it; shutting down checks it out.
+    // Starting checks this node in, where the other nodes see it; shutting down checks it out.
     [Fact]
     public async Task Start_checks_the_node_in_and_shutdown_checks_it_out()
     {

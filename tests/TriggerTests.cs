@@ -12,7 +12,7 @@ public sealed class TriggerTests(ValkeyServer server)
     private static ITrigger At(IJobDetail job, string name, DateTimeOffset at) =>
         TriggerBuilder.Create().WithIdentity(name).ForJob(job).StartAt(at).Build();
 
-    // Job 6: ScheduleJob, ScheduleJobs with and without replace, ScheduleTrigger with each conflict
+    // ScheduleJob, ScheduleJobs with and without replace, ScheduleTrigger with each conflict
     // mode, and the store's AddTrigger.
     [Fact]
     public async Task Triggers_are_scheduled_with_each_conflict_mode()
@@ -43,7 +43,7 @@ public sealed class TriggerTests(ValkeyServer server)
         await Assert.ThrowsAsync<ObjectAlreadyExistsException>(() => node.Store.AddTrigger((IOperableTrigger)At(job, "w", Later)).AsTask());
     }
 
-    // Job 7: unscheduling by keys and by matcher (the non-durable job goes with its last trigger),
+    // Unscheduling by keys and by matcher (the non-durable job goes with its last trigger),
     // and rescheduling.
     [Fact]
     public async Task Unscheduling_the_last_trigger_removes_a_non_durable_job()
@@ -62,7 +62,7 @@ public sealed class TriggerTests(ValkeyServer server)
         Assert.False(await scheduler.Exists(job.Key));
     }
 
-    // Job 8: every field of UpdateTriggerDetails is stored.
+    // Every field of UpdateTriggerDetails is stored.
     [Fact]
     public async Task UpdateTriggerDetails_stores_every_field()
     {
@@ -86,7 +86,7 @@ public sealed class TriggerTests(ValkeyServer server)
         Assert.False(await scheduler.UpdateTriggerDetails(new TriggerKey("unknown"), new TriggerDetailsUpdate().WithPriority(1)));
     }
 
-    // Job 8: an update whose misfire instruction is of another trigger family fails whole.
+    // An update whose misfire instruction is of another trigger family fails whole.
     [Fact]
     public async Task UpdateTriggerDetails_refuses_a_misfire_instruction_of_another_family()
     {
@@ -100,7 +100,7 @@ public sealed class TriggerTests(ValkeyServer server)
         Assert.Equal("before", (await node.Scheduler.GetTrigger(trigger.Key))!.Description);
     }
 
-    // Job 9: triggers read one, many and by job, checked, their state read, and reset from Error.
+    // Triggers read one, many and by job, checked, their state read, and reset from Error.
     [Fact]
     public async Task Triggers_are_read_and_reset_from_error()
     {
